@@ -7,13 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO.Ports;
 using System.Linq;
-using ServiceAPI.Elvinix.Scale_Calmenia;
-using ServiceAPI.ElvinixDTO;
 using System.Text;
 using System.IO;
-using ServiceAPI.Controllers;
 using Microsoft.Extensions.Hosting;
-using ServiceAPI.Class;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting.Internal;
 using System.Linq.Expressions;
@@ -30,9 +26,9 @@ namespace ServiceAPI.Elvinix.Controllers
             try
             {
 
-            // Entries are (Calmenia, Ip) value tuples, so when no IP matches, FirstOrDefault
-            // yields a default tuple and .Calmenia is null instead of throwing.
-            var kr = CalmeniaService.calmeniaList.FirstOrDefault(f => f.Ip == Terminalkarin.TerminalIP).Calmenia;
+            // Entries are (CalmeniaRepository, ScaleIp) value tuples, so when no IP matches,
+            // FirstOrDefault yields a default tuple and .CalmeniaRepository is null instead of throwing.
+            var kr = CalmeniaService.calmeniaList.FirstOrDefault(f => f.ScaleIp == Terminalkarin.TerminalIP).CalmeniaRepository;
             if (kr == null)
             {
                 try
@@ -66,7 +62,7 @@ namespace ServiceAPI.Elvinix.Controllers
                     }
 
                 }
-                kr = CalmeniaService.calmeniaList.FirstOrDefault(f => f.Ip == Terminalkarin.TerminalIP).Calmenia;
+                kr = CalmeniaService.calmeniaList.FirstOrDefault(f => f.ScaleIp == Terminalkarin.TerminalIP).CalmeniaRepository;
             }
 
             return __log.Result(kr);

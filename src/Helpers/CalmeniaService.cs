@@ -16,14 +16,14 @@ namespace ServiceAPI.Elvinix.Helpers
     /// </summary>
     public class CalmeniaService : IHostedService, IDisposable
     {
-        public static List<(CalmeniaRepository, string)> calmeniaList = new List<(CalmeniaRepository, string)>();
+        public static List<(CalmeniaRepository CalmeniaRepository, string ScaleIp)> calmeniaList = new List<(CalmeniaRepository CalmeniaRepository, string ScaleIp)>();
         private readonly CancellationTokenSource _stoppingCts = new CancellationTokenSource();
         private Task _executingTask;
         /// <summary>
         /// Shared across instances and keyed by terminal IP; StartServiseCalmenia keeps at most one
         /// Calmenia per IP here.
         /// </summary>
-        public static List<(Calmenia, string)> Karins = new List<(Calmenia, string)>();
+        public static List<(Calmenia Calmenia, string ScaleIp)> Karins = new List<(Calmenia Calmenia, string ScaleIp)>();
         public CalmeniaService()
         {
             using (var log = CalmeniaLogger.Begin("CalmeniaService.CalmeniaService", null))

@@ -343,6 +343,29 @@ end catch";
 						_sw.Dispose();
 					}
 				}
+				// Runs on a background task: this event fires on the connection's reader thread
+				// before its read loop starts, and the drain needs that loop to handle each reply.
+				System.Threading.Tasks.Task.Run(() =>
+				{
+					using var __drainLog = CalmeniaLogger.Begin("Calmenia.Calmenia_OnConnectCalmeniaClient.Drain", new { scaleip, ElvinixName, _TcpPort });
+					try
+					{
+						GetUnReadFactorsFromScale(ElvinixName, scaleip);
+					}
+					catch (Exception ex)
+					{
+						__drainLog.Error("CAUGHT_EXCEPTION", ex);
+						if (CalmeniaLogger.Enabled)
+						{
+							using (StreamWriter _sw = File.AppendText(path + @"\LogError\GetUnReadFactorsFromScale" + ElvinixName + ".txt"))
+							{
+								_sw.WriteLine(System.DateTime.Now.ToString("G"));
+								_sw.WriteLine(ex.ToString());
+								_sw.Dispose();
+							}
+						}
+					}
+				});
 			}
 			catch (System.Exception ex__)
 			{
@@ -406,8 +429,8 @@ end catch";
 					CalmeniaThreadPool.OnDeliveredProductToCalmeniaClient += DeliveredProductToCalmeniaClient;
 					CalmeniaThreadPool.OnGetDisplayFromScale += GetDisplayFromScale;
 					CalmeniaThreadPool.OnGetDateTime += GetDateTime;
-					CalmeniaThreadPool.OnEnablePassword += EnablePassword;
-					CalmeniaThreadPool.OnDisablePassword += DisablePassword;
+					CalmeniaThreadPool.OnEnablePassword += (scaleName, scaleIp) => EnablePassword(scaleName, scaleIp, null);
+					CalmeniaThreadPool.OnDisablePassword += (scaleName, scaleIp) => DisablePassword(scaleName, scaleIp, null);
 					CalmeniaThreadPool.OnChangePassword += ChangePassword;
 					CalmeniaThreadPool.OnGetSerialNumber += GetSerialNumber;
 					CalmeniaThreadPool.OnGetTimeClock += GetTimeClock;
@@ -420,6 +443,8 @@ end catch";
 					CalmeniaThreadPool.OnGetPhone3 += GetPhone3;
 					CalmeniaThreadPool.OnGetHeaderLine1 += GetHeaderLine1;
 					CalmeniaThreadPool.OnGetHeaderLine2 += GetHeaderLine2;
+					CalmeniaThreadPool.OnGetFooterLine1 += GetFooterLine1;
+					CalmeniaThreadPool.OnGetFooterLine2 += GetFooterLine2;
 					CalmeniaThreadPool.OnClearAllMemory += ClearAllMemory;
 				}
 				else
