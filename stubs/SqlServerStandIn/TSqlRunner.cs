@@ -199,7 +199,6 @@ namespace SqlServerStandIn
                         catch
                         {
                             transaction.Rollback();
-                            result.RowsAffected = 0;
                             throw;
                         }
                         finally

@@ -129,8 +129,11 @@ namespace ServiceAPI.Tests
             {
                 var devices = new List<string>();
                 while (devices.Count < 2)
-                    devices.Add(Regex.Match(socat.StandardError.ReadLine(), @"PTY is (\S+)") is { Success: true } m ? m.Groups[1].Value : null);
-                devices.RemoveAll(d => d == null);
+                {
+                    var match = Regex.Match(socat.StandardError.ReadLine(), @"PTY is (\S+)");
+                    if (match.Success)
+                        devices.Add(match.Groups[1].Value);
+                }
                 var scale = new Scale("1", new List<Invoice> { ServiceFixture.Invoice("6", "1000", "0", false, ("1000", "1")), ServiceFixture.Invoice("7", "1000", "0", true, ("1000", "1")) });
                 scale.OpenSerial(devices[1]);
                 var com = new Calmenia("1", ConnectionType.Com);
