@@ -183,7 +183,7 @@ namespace ScaleStandIn
                 case "8":
                     return Frame(code, a, ProductText(int.Parse(a)));
                 case "9":
-                    var list = products.Where(p => p.Key >= int.Parse(a)).Take(int.Parse(d)).Select(p => ProductText(p.Key));
+                    var list = Enumerable.Range(int.Parse(a), int.Parse(d)).Select(ProductText);
                     return Frame(code, a, string.Concat(list));
                 case "10":
                     products.Remove(int.Parse(a));

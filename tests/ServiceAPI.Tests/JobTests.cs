@@ -45,14 +45,16 @@ namespace ServiceAPI.Tests
 
         private async Task SendAndReadBack(string name, string ip)
         {
-            var sent = await service.Post("SendToElvinix", Products(name, ip, ("1", "پنیر", "60000"), ("2", "Bread", "30000")));
+            // Memory 4 and 6, with memory 5 empty between them; memory 1 to 3 may hold other tests' products.
+            var sent = await service.Post("SendToElvinix", Products(name, ip, ("4", "پنیر", "60000"), ("6", "Bread", "30000")));
             Assert.Equal(HttpStatusCode.OK, sent.StatusCode);
 
-            var read = await service.Post("GetProductListFromElvinix", new { ElvinixName = name, TerminalIP = ip, StartIndex = "1", OffSet = "2" });
+            var read = await service.Post("GetProductListFromElvinix", new { ElvinixName = name, TerminalIP = ip, StartIndex = "1", OffSet = "6" });
 
             Assert.Equal(HttpStatusCode.OK, read.StatusCode);
             var list = await read.Content.ReadFromJsonAsync<List<Dictionary<string, object>>>();
-            Assert.Equal(new[] { "پنير:60000", "Bread:30000" }, list.Select(p => p["name"] + ":" + p["price"]));
+            Assert.Equal(6, list.Count);
+            Assert.Equal(new[] { "4:پنير:60000", "5::0", "6:Bread:30000" }, list.Skip(3).Select(p => p["memoryNumber"] + ":" + p["name"] + ":" + p["price"]));
         }
 
         [Fact]
