@@ -117,7 +117,7 @@ namespace ServiceAPI.Elvinix.Helpers
                         requestCalmenia.Method = "GET";
                         requestCalmenia.Timeout = 10000; //set timeout to 10 sec
                         log.Note("LOCAL_HTTP_REQUEST", new { Uri = requestCalmenia.RequestUri.ToString(), requestCalmenia.Method, requestCalmenia.Timeout });
-                        var responseCalmenia = requestCalmenia.GetResponse();
+                        using var responseCalmenia = requestCalmenia.GetResponse();
                         log.Note("LOCAL_HTTP_RESPONSE", new { StatusCode = (responseCalmenia as HttpWebResponse)?.StatusCode, responseCalmenia.ContentLength });
                     }
                     catch (Exception ex)

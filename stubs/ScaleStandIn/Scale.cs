@@ -96,6 +96,15 @@ namespace ScaleStandIn
             Serve(new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1));
         }
 
+        /// <summary>
+        /// Sends a frame outside any request, as a scale's late reply comes.
+        /// </summary>
+        public void Send(string frame)
+        {
+            var bytes = CodePage.GetBytes(frame);
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
         public void Close()
         {
             client?.Close();

@@ -21,8 +21,9 @@ namespace SqlServerStandIn
 
     /// <summary>
     /// Translates just the forms that appear: [dbo].[Name] and [Column], N'...', bigint
-    /// IDENTITY(1,1), begin try ... end try begin catch ... end catch (the try part in one
-    /// transaction), if(cond) begin ... END, and declare @v type = expr with @@identity.
+    /// IDENTITY(1,1), nvarchar(n) (longer values refused), begin try ... end try begin catch ...
+    /// end catch, begin/commit/rollback transaction, raiserror, if(cond) begin ... END, and
+    /// declare @v type = expr with @@identity and ERROR_MESSAGE().
     /// </summary>
     public sealed class TSqlRunner
     {
@@ -30,12 +31,13 @@ namespace SqlServerStandIn
             @"N?'(?:[^']|'')*'|\[[^\]]*\]|--[^\n]*|@@\w+|@\w+|\d+\.\d+|\w+|<>|<=|>=|!=|\s+|.", RegexOptions.Compiled);
         private static readonly HashSet<string> StatementStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "INSERT", "SELECT", "UPDATE", "DELETE", "CREATE", "DECLARE", "IF", "BEGIN", "END", "ROLLBACK", "RAISERROR"
+            "INSERT", "SELECT", "UPDATE", "DELETE", "CREATE", "DECLARE", "IF", "BEGIN", "END", "COMMIT", "ROLLBACK", "RAISERROR"
         };
 
         private readonly SqliteConnection connection = new SqliteConnection("Data Source=:memory:");
         private readonly object gate = new object();
         private SqliteTransaction transaction;
+        private Dictionary<string, object> caughtError;
 
         public TSqlRunner()
         {
@@ -85,7 +87,7 @@ namespace SqlServerStandIn
                     var nodes = Parse(tokens, ref position);
                     Run(nodes, variables, result);
                 }
-                catch (Exception ex) when (ex is SqliteException || ex is FormatException)
+                catch (Exception ex) when (IsSqlError(ex))
                 {
                     result.Error = ex.Message;
                 }
@@ -93,9 +95,14 @@ namespace SqlServerStandIn
             return result;
         }
 
+        private static bool IsSqlError(Exception ex)
+        {
+            return ex is SqliteException || ex is FormatException || ex is InvalidOperationException;
+        }
+
         private abstract class Node { }
         private sealed class Statement : Node { public List<string> Tokens; }
-        private sealed class TryCatch : Node { public List<Node> Body; }
+        private sealed class TryCatch : Node { public List<Node> Body; public List<Node> Catch; }
         private sealed class If : Node { public List<string> Condition; public List<Node> Body; }
         private sealed class Declare : Node { public string Name; public List<string> Value; }
 
@@ -131,12 +138,10 @@ namespace SqlServerStandIn
                     Expect(tokens, ref position, "TRY");
                     Expect(tokens, ref position, "BEGIN");
                     Expect(tokens, ref position, "CATCH");
-                    // The catch part rolls back and raises the error again, which Run does itself.
-                    while (position < tokens.Count && !(Is(tokens, position, "END") && Is(tokens, position + 1, "CATCH")))
-                        position++;
+                    var catchBody = Parse(tokens, ref position);
                     Expect(tokens, ref position, "END");
                     Expect(tokens, ref position, "CATCH");
-                    nodes.Add(new TryCatch { Body = body });
+                    nodes.Add(new TryCatch { Body = body, Catch = catchBody });
                 }
                 else if (Is(tokens, position, "IF"))
                 {
@@ -190,21 +195,34 @@ namespace SqlServerStandIn
                 switch (node)
                 {
                     case TryCatch tryCatch:
-                        transaction = connection.BeginTransaction();
+                        // As on SQL Server, the try part opens no transaction of its own: what ran
+                        // before an error stays unless the batch began one.
                         try
                         {
                             Run(tryCatch.Body, variables, result);
-                            transaction.Commit();
                         }
-                        catch
+                        catch (Exception ex) when (IsSqlError(ex))
                         {
-                            transaction.Rollback();
-                            throw;
-                        }
-                        finally
-                        {
-                            transaction.Dispose();
-                            transaction = null;
+                            caughtError = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+                            {
+                                ["ERROR_MESSAGE"] = ex.Message, ["ERROR_SEVERITY"] = 16L, ["ERROR_STATE"] = 1L
+                            };
+                            // An error in the catch part goes to the client and the part goes on.
+                            var errors = new List<string>();
+                            foreach (var catchNode in tryCatch.Catch)
+                            {
+                                try
+                                {
+                                    Run(new List<Node> { catchNode }, variables, result);
+                                }
+                                catch (Exception catchEx) when (IsSqlError(catchEx))
+                                {
+                                    errors.Add(catchEx.Message);
+                                }
+                            }
+                            caughtError = null;
+                            if (errors.Count > 0)
+                                throw new InvalidOperationException(string.Join(Environment.NewLine, errors));
                         }
                         break;
                     case If ifNode:
@@ -212,8 +230,14 @@ namespace SqlServerStandIn
                             Run(ifNode.Body, variables, result);
                         break;
                     case Declare declare:
-                        variables[declare.Name] = Scalar(declare.Value, variables);
+                        variables[declare.Name] = caughtError != null && caughtError.TryGetValue(declare.Value[0], out var error)
+                            ? error : Scalar(declare.Value, variables);
                         break;
+                    case Statement statement when Is(statement.Tokens, 1, "TRAN") || Is(statement.Tokens, 1, "TRANSACTION"):
+                        Transaction(statement.Tokens[0]);
+                        break;
+                    case Statement statement when Is(statement.Tokens, 0, "RAISERROR"):
+                        throw new InvalidOperationException(Convert.ToString(variables[statement.Tokens[2]]));
                     case Statement statement:
                         using (var command = Command(statement.Tokens, variables))
                         {
@@ -225,6 +249,26 @@ namespace SqlServerStandIn
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// BEGIN, COMMIT or ROLLBACK of the one transaction a batch may hold; the name is not kept.
+        /// </summary>
+        private void Transaction(string verb)
+        {
+            if (verb.Equals("BEGIN", StringComparison.OrdinalIgnoreCase))
+            {
+                transaction = connection.BeginTransaction();
+                return;
+            }
+            if (transaction == null)
+                throw new InvalidOperationException($"The {verb.ToUpperInvariant()} TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+            if (verb.Equals("COMMIT", StringComparison.OrdinalIgnoreCase))
+                transaction.Commit();
+            else
+                transaction.Rollback();
+            transaction.Dispose();
+            transaction = null;
         }
 
         private object Scalar(List<string> expression, Dictionary<string, object> variables)
@@ -252,6 +296,14 @@ namespace SqlServerStandIn
                     // bigint IDENTITY(1,1) PRIMARY KEY becomes SQLite's auto-numbered rowid key.
                     text.Append("INTEGER ");
                     i = tokens.IndexOf(")", i);
+                    continue;
+                }
+                if (token.Equals("nvarchar", StringComparison.OrdinalIgnoreCase) && Is(tokens, 0, "CREATE") && Is(tokens, i + 1, "("))
+                {
+                    // SQL Server refuses a value longer than the column, where SQLite would keep it.
+                    string column = "\"" + tokens[i - 1].Trim('[', ']') + "\"";
+                    text.Append($"nvarchar({tokens[i + 2]}) CHECK(length({column}) <= {tokens[i + 2]}) ");
+                    i += 3;
                     continue;
                 }
                 if (token.Equals("@@identity", StringComparison.OrdinalIgnoreCase))

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -86,12 +87,16 @@ namespace ServiceAPI.Tests
         [Fact]
         public async Task GetFactor_SumCheck_StoresOnlyInvoicesWhoseItemsAddUp()
         {
-            foreach (var memoryNumber in new[] { "3", "4", "5" })
+            foreach (var memoryNumber in new[] { "3", "4", "5", "6" })
                 await service.Post("GetFactor?Shfac=" + memoryNumber, Terminal("1", "127.0.0.1"));
+            // After the database error on invoice 6 the service asks for it once more.
+            ServiceFixture.Until(() => service.Scale1.Received.Count(f => f.Code == "200" && f.A == "6") == 2);
+            Thread.Sleep(500);
 
             Assert.Empty(await Invoices("1", "3")); // 99000 against items of 30000
             Assert.Single(await Invoices("1", "4")); // sum total less the discount
             Assert.Single(await Invoices("1", "5")); // sum total plus the discount
+            Assert.Empty(await Invoices("1", "6")); // its second item is longer than the column
         }
 
         [Fact]
@@ -158,6 +163,21 @@ namespace ServiceAPI.Tests
             var invoice = Assert.Single(await Invoices("1", "1"));
             Assert.Equal(2, (await ServiceFixture.Table("CalmeniaFactorItem")).Count(i => i["FactorID"] == invoice["ID"]));
             Assert.Single(await Invoices("2", "1"));
+
+            // A frame that the scale sent before the request does not answer it.
+            var calmenia = CalmeniaService.Karins.Single(k => k.ScaleIp == "127.0.0.1").Calmenia;
+            bool serialNumber = false;
+            calmenia.OnGetSerialNumber += (n, ip, v) => serialNumber = true;
+            service.Scale1.Invoices.Add(ServiceFixture.Invoice("8", "1000", "0", false, ("1000", "11")));
+            service.Scale1.Send("@S1,I103,A0,D" + service.Scale1.SerialNumber + ",$");
+            ServiceFixture.Until(() => serialNumber);
+            Thread.Sleep(200);
+            var since = DateTime.Now;
+
+            calmenia.GetUnReadFactorsFromScale("1", "127.0.0.1");
+
+            Assert.Equal(new[] { "206:0", "204:8", "206:0" }, service.Scale1.Received.Where(f => f.At >= since).Select(f => f.Code + ":" + f.A));
+            Assert.Single(await Invoices("1", "8"));
         }
 
         [Fact]

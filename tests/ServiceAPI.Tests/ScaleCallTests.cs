@@ -140,6 +140,7 @@ namespace ServiceAPI.Tests
 
                 Assert.True(com.OpenPort("127.0.0.8", devices[0]));
                 Assert.True(com.GetLastFactor("1", "127.0.0.8", ""));
+                Assert.False(com.GetLastFactor("1", "127.0.0.9", "")); // neither a port nor a connection
                 com.GetFactor("1", "127.0.0.8", "", "7");
 
                 Assert.Equal(new[] { "206:0", "204:6", "200:7" }, scale.Received.Select(f => f.Code + ":" + f.A));

@@ -45,7 +45,8 @@ namespace ServiceAPI.Tests
             Invoice("2", "45000", "0", true, ("45000", "11")),
             Invoice("3", "99000", "0", true, ("30000", "12")),
             Invoice("4", "50000", "5000", true, ("45000", "11")),
-            Invoice("5", "40000", "5000", true, ("45000", "11"))
+            Invoice("5", "40000", "5000", true, ("45000", "11")),
+            Invoice("6", "2000", "0", true, ("1000", "11"), ("1000", new string('7', 60)))
         });
         public Scale Scale2 { get; } = new Scale("2", new List<Invoice>
         {

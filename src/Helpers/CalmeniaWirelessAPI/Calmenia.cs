@@ -143,12 +143,14 @@ INSERT INTO [dbo].[CalmeniaFactorItem]
 END
 ";
 					sqlQuery = @"
+declare @TransactionName nvarchar(500) = N'T_" + EscapeSql(factor.ScaleName) + @"_" + EscapeSql(factor.MemoryNumber) + @"';
 begin try
+begin transaction @TransactionName
 " + sqlQuery;
 					sqlQuery += @"
+commit transaction @TransactionName
 end try
 begin catch
-declare @TransactionName nvarchar(500) = N'T_" + EscapeSql(factor.ScaleName) + @"_" + EscapeSql(factor.MemoryNumber) + @"';
 ROLLBACK TRANSACTION @TransactionName
 declare @ErrorMessage nvarchar(500)= ERROR_MESSAGE();
 declare @ErrorSeverity nvarchar(500)= ERROR_SEVERITY();
@@ -1420,6 +1422,7 @@ end catch";
 				catch (Exception ex)
 				{
 					__log.Error("CAUGHT_EXCEPTION", ex);
+					return __log.Result<bool>(false);
 				}
 				return __log.Result<bool>(true);
 			}
@@ -1525,7 +1528,7 @@ end catch";
 				{
 					Delivered = true;
 				}
-				if (data.Contains("I254"))
+				else if (data.Contains("I254"))
 				{
 					Delivered = true;
 				}

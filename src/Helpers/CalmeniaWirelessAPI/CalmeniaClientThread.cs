@@ -226,17 +226,17 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                                     // A frame can span several reads, so text piles up in Str1
                                     // until a '$' shows up, with '\0', CR and LF removed. Example:
                                     // reads "ab,c" and "d,$" give one callback with "ab,cd,$".
-                                    // Everything gathered so far goes out together, including any
-                                    // text after the first '$' and a second frame if two arrived
-                                    // in one read.
+                                    // Everything up to the last '$' goes out together, a second
+                                    // frame too if two arrived in one read; text after it stays in
+                                    // Str1 as the start of the next frame.
                                     Str1 += this.temp.Replace("\0", "").Replace("\r", "").Replace("\n", "");
                                     // With no subscriber to OnReciveDataFromClient nothing is
                                     // dispatched. Str1 then keeps growing and Delivered is never
                                     // set, so every WaitForResponce runs to its timeout.
                                     if (OnReciveDataFromClient != null && Str1 != null && Str1.Contains("$"))
                                     {
-                                        this.temp = Str1;
-                                        Str1 = string.Empty;
+                                        this.temp = Str1.Substring(0, Str1.LastIndexOf('$') + 1);
+                                        Str1 = Str1.Substring(this.temp.Length);
                                         __scope.Note("TCP_RX_FRAME", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, data = this.temp, _UcGuid, isFirst });
                                         // _UcGuid and isFirst hold whatever GetOneFactorsFromScale
                                         // last stored. Every later frame, of any kind, carries
@@ -287,6 +287,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     {
                         __scope.Error("CAUGHT_EXCEPTION", __ex);
                         Flag = false;
+                        Client?.Close();
                         if (OnDisconnectCalmeniaClient != null && scaleIp != null && ThisPort != null)
                         {
                             OnDisconnectCalmeniaClient(this.scaleIp, this.ThisPort);
@@ -314,6 +315,9 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     byte[] data_byte = System.Text.Encoding.GetEncoding(1256).GetBytes(data);
                     string txId = Guid.NewGuid().ToString("N");
                     __scope.Note("TCP_TX_ATTEMPT", new { connectionLogId = ConnectionLogId, txId, scaleIp, port = ThisPort, data, requestedBytes = data_byte.Length, dataBase64 = Convert.ToBase64String(data_byte) });
+                    // A frame that came before this request, such as a reply after its wait timed
+                    // out, must not answer the wait that follows.
+                    Delivered = false;
                     // When the socket is not connected, the frame is dropped with only a warning,
                     // and the caller still waits out its full timeout. Client must be non-null, or
                     // the NullReferenceException is logged and rethrown.
@@ -365,7 +369,11 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                 catch (Exception __ex)
                 {
                     __scope.Error("UNHANDLED_EXCEPTION", __ex);
-                    throw;
+                    // A send that failed at once runs this inside BeginSend, which hands the
+                    // exception to the sender. One that failed later runs it on a pool thread,
+                    // where a rethrow would end the process.
+                    if (iar.CompletedSynchronously)
+                        throw;
                 }
             }
         }
@@ -380,8 +388,8 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     // Polls every 100 ms and gives up once tryCountInt16 equals count, so the
                     // default 60 gives about 6000 ms and 150 gives about 15000 ms. count must be
                     // positive: with zero or less the counter never equals it, and the wait lasts
-                    // until a frame arrives. If Delivered is already true on entry, this returns
-                    // at once.
+                    // until a frame arrives. OnSendDataToClient clears Delivered, so only a frame
+                    // that came after the request ends the wait.
                     while (this.Delivered == false)
                     {
                         Thread.Sleep(100);
@@ -400,8 +408,8 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                         }
                     }
                     // Clearing the flag here consumes the signal, so each frame satisfies one
-                    // wait. A timeout leaves the flag false. A late reply that arrives after the
-                    // timeout sets it again and lets the next wait return at once.
+                    // wait. A late reply that arrives after a timeout sets it again, and the next
+                    // request's send clears it.
                     Delivered = false;
                     __scope.Note("TCP_RESPONSE_FLAG_OBSERVED", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, elapsedMs = tryCountInt16 * 100 });
                     return __scope.Result(true);//normal responce 

@@ -102,8 +102,9 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     {
                         Thread.Sleep(100);
                     }
-                    // Once Flag turns false during the poll, one more connection object is still
-                    // created, added and queued before the outer loop exits.
+                    // Flag turned false during the poll: no connection is waiting for a handler.
+                    if (!Flag)
+                        break;
                     CalmeniaClientThread newconnection = new CalmeniaClientThread();
                     newconnection.OnConnectCalmeniaClient += new CalmeniaClientThread.OnConnectCalmeniaClientDelegate(newconnection_OnConnectCalmeniaClient);
                     newconnection.OnReciveDataFromClient += new CalmeniaClientThread.OnReciveDataFromCalmeniaClientDelegate(newconnection_OnReciveDataFromClient);
@@ -118,13 +119,14 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     // Waits until the queued handler signals the event, so this loop does not
                     // queue another handler for the same pending connection before it has been
                     // taken.
-                    var resetEvent = new AutoResetEvent(false);
+                    using var resetEvent = new AutoResetEvent(false);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(newconnection.HandleConnection), resetEvent);
                     resetEvent.WaitOne();
                 }
             }
             catch (Exception)
             {
+                _client.Stop();
             }
         }
 
