@@ -406,7 +406,7 @@ end catch";
 						f.Client?.Close();
 						f.ThreadListener?.Stop();
 					});
-					CalmeniaThreadPool._client.Stop();
+					CalmeniaThreadPool._listener.Stop();
 				}
 			}
 			catch (System.Exception ex__)

@@ -15,7 +15,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
     /// </summary>
     class ThreadPoolTCPServer
     {
-        public TcpListener _client;
+        public TcpListener _listener;
         public int TcpPort = 8080;
 
         public delegate void OnGetDisplayFromScaleDelegate(string scaleName, string scaleIp, string weight, string unitPrice, string totalPrice);
@@ -87,10 +87,10 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
         /// </summary>
         public void Start()
         {
-            if (_client == null)
+            if (_listener == null)
             {
-                _client = new TcpListener(TcpPort);
-                _client.Start();
+                _listener = new TcpListener(TcpPort);
+                _listener.Start();
             }
             try
             {
@@ -98,7 +98,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                 {
                     // Polls Pending instead of blocking in AcceptTcpClient, so a cleared Flag is
                     // noticed without a new connection arriving.
-                    while (!_client.Pending() && Flag)
+                    while (!_listener.Pending() && Flag)
                     {
                         Thread.Sleep(100);
                     }
@@ -106,13 +106,13 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     if (!Flag)
                         break;
                     CalmeniaClientThread newconnection = new CalmeniaClientThread();
-                    newconnection.OnConnectCalmeniaClient += new CalmeniaClientThread.OnConnectCalmeniaClientDelegate(newconnection_OnConnectCalmeniaClient);
-                    newconnection.OnReciveDataFromClient += new CalmeniaClientThread.OnReciveDataFromCalmeniaClientDelegate(newconnection_OnReciveDataFromClient);
-                    newconnection.OnDisconnectCalmeniaClient += new CalmeniaClientThread.OnDisconnectCalmeniaClientDelegate(newconnection_OnDisconnectCalmeniaClient);
-                    newconnection.OnDeliveredProductToCalmeniaClient += new CalmeniaClientThread.OnDeliveredProductToCalmeniaClientDelegate(newconnection_OnDeliveredProductToCalmeniaClient);
+                    newconnection.OnConnectCalmeniaClient += newconnection_OnConnectCalmeniaClient;
+                    newconnection.OnReciveDataFromClient += newconnection_OnReciveDataFromClient;
+                    newconnection.OnDisconnectCalmeniaClient += newconnection_OnDisconnectCalmeniaClient;
+                    newconnection.OnDeliveredProductToCalmeniaClient += newconnection_OnDeliveredProductToCalmeniaClient;
                     // The listener is shared with the connection, which does the accept itself
                     // inside HandleConnection.
-                    newconnection.ThreadListener = _client;
+                    newconnection.ThreadListener = _listener;
 
                     connection.Add(newconnection);
 
@@ -120,13 +120,13 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     // queue another handler for the same pending connection before it has been
                     // taken.
                     using var resetEvent = new AutoResetEvent(false);
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(newconnection.HandleConnection), resetEvent);
+                    ThreadPool.QueueUserWorkItem(newconnection.HandleConnection, resetEvent);
                     resetEvent.WaitOne();
                 }
             }
             catch (Exception)
             {
-                _client.Stop();
+                _listener.Stop();
             }
         }
 
@@ -161,7 +161,6 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
             // "I12" becomes state 12. A non-numeric state throws FormatException and the message
             // is dropped.
             int state = Convert.ToInt32(dataArray[1].Replace("I", ""));
-            string onSale = dataArray[2].Replace("A", "");
 
             switch ((ClientResponse)state)
             {
@@ -213,10 +212,10 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     {
                         // The numeric field is cast straight to DailySaleStatus without a range
                         // check, so an unknown number passes through as an undefined enum value.
-                        DailySaleStatus state2 = (DailySaleStatus)(Convert.ToInt32(data.Substring(data.IndexOf("A") + 1, data.IndexOf(",D") - data.IndexOf("A") - 1)));
+                        DailySaleStatus dailyStatus = (DailySaleStatus)Convert.ToInt32(data.Substring(data.IndexOf("A") + 1, data.IndexOf(",D") - data.IndexOf("A") - 1));
                         if (OnGetDailySaleState != null)
                         {
-                            OnGetDailySaleState(scaleName, scaleIp, state2);
+                            OnGetDailySaleState(scaleName, scaleIp, dailyStatus);
                         }
                         break;
                     }
@@ -226,44 +225,40 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                 case ClientResponse.SetHeaderAndFooter:
                 case ClientResponse.GetHeaderAndFooter:
                     {
-                        string phone = data.Substring(data.IndexOf("D") + 1, data.IndexOf(",$") - data.IndexOf("D") - 1);
-                        // All seven slot variables hold the same D field; only the chosen type
-                        // decides which event receives it.
-                        string headerLine1 = phone;
-                        string headerLine2 = phone;
-                        string footerLine1 = phone;
-                        string footerLine2 = phone;
+                        // The D field holds the slot's text; only the chosen type decides which
+                        // event receives it.
+                        string text = data.Substring(data.IndexOf("D") + 1, data.IndexOf(",$") - data.IndexOf("D") - 1);
 
                         string type = data.Substring(data.IndexOf("A") + 1, data.IndexOf(",D") - data.IndexOf("A") - 1);
                         switch (type)
                         {
                             case "0":
                                 if (OnGetPhone1 != null)
-                                    OnGetPhone1(scaleName, scaleIp, phone);
+                                    OnGetPhone1(scaleName, scaleIp, text);
                                 break;
                             case "1":
                                 if (OnGetPhone2 != null)
-                                    OnGetPhone2(scaleName, scaleIp, phone);
+                                    OnGetPhone2(scaleName, scaleIp, text);
                                 break;
                             case "2":
                                 if (OnGetPhone3 != null)
-                                    OnGetPhone3(scaleName, scaleIp, phone);
+                                    OnGetPhone3(scaleName, scaleIp, text);
                                 break;
                             case "3":
                                 if (OnGetHeaderLine1 != null)
-                                    OnGetHeaderLine1(scaleName, scaleIp, headerLine1);
+                                    OnGetHeaderLine1(scaleName, scaleIp, text);
                                 break;
                             case "4":
                                 if (OnGetHeaderLine2 != null)
-                                    OnGetHeaderLine2(scaleName, scaleIp, headerLine2);
+                                    OnGetHeaderLine2(scaleName, scaleIp, text);
                                 break;
                             case "5":
                                 if (OnGetFooterLine1 != null)
-                                    OnGetFooterLine1(scaleName, scaleIp, footerLine1);
+                                    OnGetFooterLine1(scaleName, scaleIp, text);
                                 break;
                             case "6":
                                 if (OnGetFooterLine2 != null)
-                                    OnGetFooterLine2(scaleName, scaleIp, footerLine2);
+                                    OnGetFooterLine2(scaleName, scaleIp, text);
                                 break;
                             // Type values outside 0 to 6 raise no event.
                             default:
@@ -674,7 +669,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     Type = GetProductType(dataArray[index++]),
                     Code = dataArray[index++],
                     BarCode = dataArray[index++],
-                    MemoryNumber = Convert.ToInt32(index / 5).ToString(),
+                    MemoryNumber = (index / 5).ToString(),
                     ScaleName = scaleName
                 });
             }
