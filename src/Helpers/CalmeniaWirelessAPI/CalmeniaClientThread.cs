@@ -39,12 +39,12 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
         public event OnDeliveredProductToCalmeniaClientDelegate OnDeliveredProductToCalmeniaClient;
         public TcpClient Client;
         bool Delivered;
-        private Thread _thread1;
+        private Thread _heartbeatThread;
         public string scaleIp;
         public string ThisPort;
         // balanne house code sabt shode dar server
         public int BalanceCode;
-        private string temp;
+        private string receivedText;
         private Guid _UcGuid;
 
         public delegate void OnReciveDataFromCalmeniaClientDelegate(string address, string port, string data, Guid UcGuid, bool isFirst);
@@ -61,7 +61,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     // Flag must start true for both the read loop and the heartbeat to run.
                     Flag = true;
                     Client = null;
-                    _thread1 = default(System.Threading.Thread);
+                    _heartbeatThread = null;
                     BalanceCode = -1;
                 }
                 catch (Exception __ex)
@@ -72,9 +72,9 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
             }
         }
 
-        private void timer1_Tick()
+        private void Heartbeat()
         {
-            using (var __scope = CalmeniaLogger.Begin("CalmeniaClientThread.timer1_Tick", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, localPort = CalmeniaLogger.LocalPort(Client) }))
+            using (var __scope = CalmeniaLogger.Begin("CalmeniaClientThread.Heartbeat", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, localPort = CalmeniaLogger.LocalPort(Client) }))
             {
                 try
                 {
@@ -187,10 +187,10 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                         // The heartbeat starts only after the connect handlers return, so a slow
                         // handler delays the first check. IsBackground keeps this thread from
                         // holding the process open.
-                        _thread1 = new Thread(this.timer1_Tick);
-                        _thread1.IsBackground = true;
-                        _thread1.Start();
-                        string Str1 = string.Empty;
+                        _heartbeatThread = new Thread(this.Heartbeat);
+                        _heartbeatThread.IsBackground = true;
+                        _heartbeatThread.Start();
+                        string pendingText = string.Empty;
                         // The loop ends on end of stream (Read returns 0), on a read error, or
                         // when the heartbeat clears Flag. Flag is set to true only in the
                         // constructor, so an instance handles a single connection.
@@ -220,28 +220,28 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                                     // On .NET 5, Encoding.GetEncoding(1256) needs the code-pages
                                     // provider from System.Text.Encoding.CodePages registered in
                                     // the process. If it is not registered, this throws, the catch
-                                    // below empties Str1, and the bytes just read are lost.
-                                    this.temp = System.Text.Encoding.GetEncoding(1256).GetString(bytes);
+                                    // below empties pendingText, and the bytes just read are lost.
+                                    this.receivedText = System.Text.Encoding.GetEncoding(1256).GetString(bytes);
                                     __scope.Note("TCP_RX_DECODED", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, decodedData = System.Text.Encoding.GetEncoding(1256).GetString(bytes, 0, i) });
-                                    // A frame can span several reads, so text piles up in Str1
-                                    // until a '$' shows up, with '\0', CR and LF removed. Example:
-                                    // reads "ab,c" and "d,$" give one callback with "ab,cd,$".
+                                    // A frame can span several reads, so text piles up in
+                                    // pendingText until a '$' shows up, with '\0', CR and LF removed.
+                                    // Example: reads "ab,c" and "d,$" give one callback with "ab,cd,$".
                                     // Everything up to the last '$' goes out together, a second
                                     // frame too if two arrived in one read; text after it stays in
-                                    // Str1 as the start of the next frame.
-                                    Str1 += this.temp.Replace("\0", "").Replace("\r", "").Replace("\n", "");
+                                    // pendingText as the start of the next frame.
+                                    pendingText += this.receivedText.Replace("\0", "").Replace("\r", "").Replace("\n", "");
                                     // With no subscriber to OnReciveDataFromClient nothing is
-                                    // dispatched. Str1 then keeps growing and Delivered is never
-                                    // set, so every WaitForResponce runs to its timeout.
-                                    if (OnReciveDataFromClient != null && Str1 != null && Str1.Contains("$"))
+                                    // dispatched. pendingText then keeps growing and Delivered is
+                                    // never set, so every WaitForResponce runs to its timeout.
+                                    if (OnReciveDataFromClient != null && pendingText != null && pendingText.Contains("$"))
                                     {
-                                        this.temp = Str1.Substring(0, Str1.LastIndexOf('$') + 1);
-                                        Str1 = Str1.Substring(this.temp.Length);
-                                        __scope.Note("TCP_RX_FRAME", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, data = this.temp, _UcGuid, isFirst });
+                                        this.receivedText = pendingText.Substring(0, pendingText.LastIndexOf('$') + 1);
+                                        pendingText = pendingText.Substring(this.receivedText.Length);
+                                        __scope.Note("TCP_RX_FRAME", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, data = this.receivedText, _UcGuid, isFirst });
                                         // _UcGuid and isFirst hold whatever GetOneFactorsFromScale
                                         // last stored. Every later frame, of any kind, carries
                                         // those values until that method is called again.
-                                        OnReciveDataFromClient(scaleIp, ThisPort, this.temp, this._UcGuid, isFirst);
+                                        OnReciveDataFromClient(scaleIp, ThisPort, this.receivedText, this._UcGuid, isFirst);
                                         // Delivered is the only signal WaitForResponce watches. It
                                         // is set after the handler returns, so a waiting request
                                         // resumes only once the frame has been fully handled. Any
@@ -254,7 +254,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                                 catch (Exception __ex)
                                 {
                                     __scope.Error("CAUGHT_EXCEPTION", __ex);
-                                    Str1 = string.Empty;
+                                    pendingText = string.Empty;
                                    
                                 }
                                 #endregion
@@ -268,7 +268,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                             }
                         }
                         Flag = false;
-                        __scope.Note("TCP_DISCONNECT", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, lastData = Str1 });
+                        __scope.Note("TCP_DISCONNECT", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, lastData = pendingText });
                         clientNetworkStream.Close();
                         Client.Close();
                         // After Stop, this listener accepts nothing more until it is started
@@ -329,7 +329,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                         // BeginSend returns before the bytes leave, so the caller's
                         // WaitForResponce starts counting at once. The outcome is logged only in
                         // SendData.
-                        Client.Client.BeginSend(data_byte, 0, data_byte.Length, SocketFlags.None, new AsyncCallback(SendData), state);
+                        Client.Client.BeginSend(data_byte, 0, data_byte.Length, SocketFlags.None, SendData, state);
                         __scope.Note("TCP_TX_QUEUED", new { connectionLogId = ConnectionLogId, txId });
                     }
                     else
@@ -384,8 +384,8 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
             {
                 try
                 {
-                    int tryCountInt16 = 0;
-                    // Polls every 100 ms and gives up once tryCountInt16 equals count, so the
+                    int tryCount = 0;
+                    // Polls every 100 ms and gives up once tryCount equals count, so the
                     // default 60 gives about 6000 ms and 150 gives about 15000 ms. count must be
                     // positive: with zero or less the counter never equals it, and the wait lasts
                     // until a frame arrives. OnSendDataToClient clears Delivered, so only a frame
@@ -393,8 +393,8 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     while (this.Delivered == false)
                     {
                         Thread.Sleep(100);
-                        tryCountInt16++;
-                        if (tryCountInt16 == count)
+                        tryCount++;
+                        if (tryCount == count)
                         {
                             __scope.Warning("TCP_RESPONSE_TIMEOUT", new
                             {
@@ -402,7 +402,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                                 scaleIp,
                                 port = ThisPort,
                                 timeoutCount = count,
-                                elapsedMs = tryCountInt16 * 100
+                                elapsedMs = tryCount * 100
                             });
                             return __scope.Result(false);//There is a problem!
                         }
@@ -411,7 +411,7 @@ namespace ServiceAPI.Elvinix.Helpers.CalmeniaWirelessAPI
                     // wait. A late reply that arrives after a timeout sets it again, and the next
                     // request's send clears it.
                     Delivered = false;
-                    __scope.Note("TCP_RESPONSE_FLAG_OBSERVED", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, elapsedMs = tryCountInt16 * 100 });
+                    __scope.Note("TCP_RESPONSE_FLAG_OBSERVED", new { connectionLogId = ConnectionLogId, scaleIp, port = ThisPort, elapsedMs = tryCount * 100 });
                     return __scope.Result(true);//normal responce 
                 }
                 catch (Exception __ex)
