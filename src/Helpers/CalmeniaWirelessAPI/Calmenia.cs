@@ -188,7 +188,7 @@ end catch";
 						// SQL START
 						__log.Note("SQL_EXECUTE_REQUEST", new { sqlQuery, factor });
 						ToolBox.RunTaskExecuteNonQuery(sqlQuery);
-						__log.Note("SQL_CALL_RETURNED", "Commit not verified: ToolBox implementation not supplied");
+						__log.Note("SQL_CALL_RETURNED", null);
 						// SQL END
 					}
 					else
@@ -469,8 +469,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetOneProduct", new { scaleName, scaleIp, product, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetOneProductFromScale != null)
-					OnGetOneProductFromScale?.Invoke(scaleName, scaleIp, product);
+				OnGetOneProductFromScale?.Invoke(scaleName, scaleIp, product);
 			}
 			catch (System.Exception ex__)
 			{
@@ -485,8 +484,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetPhone1", new { scaleName, scaleIp, phone, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetPhone1 != null)
-					OnGetPhone1?.Invoke(scaleName, scaleIp, phone);
+				OnGetPhone1?.Invoke(scaleName, scaleIp, phone);
 			}
 			catch (System.Exception ex__)
 			{
@@ -501,8 +499,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetPhone2", new { scaleName, scaleIp, phone, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetPhone2 != null)
-					OnGetPhone2?.Invoke(scaleName, scaleIp, phone);
+				OnGetPhone2?.Invoke(scaleName, scaleIp, phone);
 			}
 			catch (System.Exception ex__)
 			{
@@ -517,8 +514,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetPhone3", new { scaleName, scaleIp, phone, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetPhone3 != null)
-					OnGetPhone3?.Invoke(scaleName, scaleIp, phone);
+				OnGetPhone3?.Invoke(scaleName, scaleIp, phone);
 			}
 			catch (System.Exception ex__)
 			{
@@ -533,8 +529,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetHeaderLine1", new { scaleName, scaleIp, headerLine, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetHeaderLine1 != null)
-					OnGetHeaderLine1?.Invoke(scaleName, scaleIp, headerLine);
+				OnGetHeaderLine1?.Invoke(scaleName, scaleIp, headerLine);
 			}
 			catch (System.Exception ex__)
 			{
@@ -549,8 +544,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetHeaderLine2", new { scaleName, scaleIp, headerLine, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetHeaderLine2 != null)
-					OnGetHeaderLine2?.Invoke(scaleName, scaleIp, headerLine);
+				OnGetHeaderLine2?.Invoke(scaleName, scaleIp, headerLine);
 			}
 			catch (System.Exception ex__)
 			{
@@ -565,8 +559,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetFooterLine1", new { scaleName, scaleIp, footerLine, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetFooterLine1 != null)
-					OnGetFooterLine1?.Invoke(scaleName, scaleIp, footerLine);
+				OnGetFooterLine1?.Invoke(scaleName, scaleIp, footerLine);
 			}
 			catch (System.Exception ex__)
 			{
@@ -581,8 +574,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetFooterLine2", new { scaleName, scaleIp, footerLine, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetFooterLine2 != null)
-					OnGetFooterLine2?.Invoke(scaleName, scaleIp, footerLine);
+				OnGetFooterLine2?.Invoke(scaleName, scaleIp, footerLine);
 			}
 			catch (System.Exception ex__)
 			{
@@ -597,8 +589,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetDailySaleState", new { scaleName, scaleIp, dailyStatus, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetDailySaleState != null)
-					OnGetDailySaleState?.Invoke(scaleName, scaleIp, dailyStatus);
+				OnGetDailySaleState?.Invoke(scaleName, scaleIp, dailyStatus);
 			}
 			catch (System.Exception ex__)
 			{
@@ -613,8 +604,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.ClearMemoryByNumber", new { scaleName, scaleIp, memoryNumber, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnClearMemoryByNumber != null)
-					OnClearMemoryByNumber?.Invoke(scaleName, scaleIp, memoryNumber);
+				OnClearMemoryByNumber?.Invoke(scaleName, scaleIp, memoryNumber);
 			}
 			catch (System.Exception ex__)
 			{
@@ -629,8 +619,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.ClearAllMemory", new { scaleName, scaleIp, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnClearAllMemory != null)
-					OnClearAllMemory?.Invoke(scaleName, scaleIp);
+				OnClearAllMemory?.Invoke(scaleName, scaleIp);
 			}
 			catch (System.Exception ex__)
 			{
@@ -645,8 +634,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetBlankMemoryNumber", new { scaleName, scaleIp, blankMemoryNumber, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetBlankMemoryNumber != null)
-					OnGetBlankMemoryNumber?.Invoke(scaleName, scaleIp, blankMemoryNumber);
+				OnGetBlankMemoryNumber?.Invoke(scaleName, scaleIp, blankMemoryNumber);
 			}
 			catch (System.Exception ex__)
 			{
@@ -661,8 +649,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetTimeClock", new { scaleName, scaleIp, clock, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetTimeClock != null)
-					OnGetTimeClock?.Invoke(scaleName, scaleIp, clock);
+				OnGetTimeClock?.Invoke(scaleName, scaleIp, clock);
 			}
 			catch (System.Exception ex__)
 			{
@@ -677,8 +664,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetSerialNumber", new { scaleName, scaleIp, serialNumber, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetSerialNumber != null)
-					OnGetSerialNumber?.Invoke(scaleName, scaleIp, serialNumber);
+				OnGetSerialNumber?.Invoke(scaleName, scaleIp, serialNumber);
 			}
 			catch (System.Exception ex__)
 			{
@@ -693,8 +679,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.ChangePassword", new { scaleName, scaleIp, password = "***", ElvinixName, _TcpPort });
 			try
 			{
-				if (OnChangePassword != null)
-					OnChangePassword?.Invoke(scaleName, scaleIp, password);
+				OnChangePassword?.Invoke(scaleName, scaleIp, password);
 			}
 			catch (System.Exception ex__)
 			{
@@ -709,8 +694,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.EnablePassword", new { scaleName, scaleIp, dateTime, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnEnablePassword != null)
-					OnEnablePassword?.Invoke(scaleName, scaleIp);
+				OnEnablePassword?.Invoke(scaleName, scaleIp);
 			}
 			catch (System.Exception ex__)
 			{
@@ -725,8 +709,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.DisablePassword", new { scaleName, scaleIp, dateTime, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnDisablePassword != null)
-					OnDisablePassword?.Invoke(scaleName, scaleIp);
+				OnDisablePassword?.Invoke(scaleName, scaleIp);
 			}
 			catch (System.Exception ex__)
 			{
@@ -741,8 +724,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetDateTime", new { scaleName, scaleIp, dateTime, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetDateTime != null)
-					OnGetDateTime?.Invoke(scaleName, scaleIp, dateTime);
+				OnGetDateTime?.Invoke(scaleName, scaleIp, dateTime);
 			}
 			catch (System.Exception ex__)
 			{
@@ -758,8 +740,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetDisplayFromScale", new { scaleName, scaleIp, weight, unitPrice, totalPrice, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetDisplayFromScale != null)
-					OnGetDisplayFromScale?.Invoke(scaleName, scaleIp, weight, unitPrice, totalPrice);
+				OnGetDisplayFromScale?.Invoke(scaleName, scaleIp, weight, unitPrice, totalPrice);
 			}
 			catch (System.Exception ex__)
 			{
@@ -776,8 +757,7 @@ end catch";
 			try
 			{
 				CalmeniaOnGetFactorFromScale(scaleName, scaleIp, factor, UcGuid, isFirst);
-				if (OnGetFactorFromScale != null)
-					OnGetFactorFromScale?.Invoke(scaleName, scaleIp, factor, UcGuid, isFirst);
+				OnGetFactorFromScale?.Invoke(scaleName, scaleIp, factor, UcGuid, isFirst);
 			}
 			catch (System.Exception ex__)
 			{
@@ -793,8 +773,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetProductFromScale", new { scaleName, scaleIp, productList, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnGetProductFromScale != null)
-					OnGetProductFromScale?.Invoke(scaleName, scaleIp, productList);
+				OnGetProductFromScale?.Invoke(scaleName, scaleIp, productList);
 			}
 			catch (System.Exception ex__)
 			{
@@ -811,12 +790,11 @@ end catch";
 			try
 			{
 				CalmeniaOnOnDisconnectCalmeniaClient(address, port);
-				if (OnDisconnectCalmeniaClient != null)
-					OnDisconnectCalmeniaClient?.Invoke(address, port);
-				var _light = Connections.ListcConnectionThreads.FirstOrDefault(con => con.scaleIp.Equals(address));
-				if (_light != null)
+				OnDisconnectCalmeniaClient?.Invoke(address, port);
+				var connectionThread = Connections.ListcConnectionThreads.FirstOrDefault(con => con.scaleIp.Equals(address));
+				if (connectionThread != null)
 				{
-					Connections.ListcConnectionThreads.Remove(_light);
+					Connections.ListcConnectionThreads.Remove(connectionThread);
 					ClientList.RemoveAll(r => r.Ip == address && r.Port == port);
 				}
 			}
@@ -835,8 +813,7 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.DeliveredProductToCalmeniaClient", new { scaleName, scaleIp, product, ElvinixName, _TcpPort });
 			try
 			{
-				if (OnDeliveredProductToCalmeniaClient != null)
-					OnDeliveredProductToCalmeniaClient?.Invoke(scaleName, scaleIp, product);
+				OnDeliveredProductToCalmeniaClient?.Invoke(scaleName, scaleIp, product);
 			}
 			catch (System.Exception ex__)
 			{
@@ -1300,23 +1277,18 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetFactor", new { ScaleName, ScaleIp, ScalePort, MemoryNumber, ElvinixName, _TcpPort });
 			try
 			{
-				bool flag;
 				action = "GetFactor";
-				bool sender;
 				try
 				{
 					string Data = "@S" + ScaleName + ",I200,A" + MemoryNumber + ",D0,$";
 					SendData(Data, ScaleIp, ScalePort);
-					flag = __log.Result<bool>(true);
-					return flag;
+					return __log.Result<bool>(true);
 				}
 				catch (Exception ex)
 				{
 					__log.Error("CAUGHT_EXCEPTION", ex);
-					sender = __log.Result<bool>(false);
+					return __log.Result<bool>(false);
 				}
-				flag = sender;
-				return flag;
 			}
 			catch (System.Exception ex__)
 			{
@@ -1330,22 +1302,17 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.DeliveredFactor", new { ScaleName, MemoryNumber, ScaleIp, ScalePort, ElvinixName, _TcpPort });
 			try
 			{
-				bool flag;
-				bool sender;
 				try
 				{
 					string Data = "@S" + ScaleName + ",I204,A" + MemoryNumber + ",D0,$";
 					SendData(Data, ScaleIp, ScalePort);
-					flag = __log.Result<bool>(true);
-					return flag;
+					return __log.Result<bool>(true);
 				}
 				catch (Exception ex)
 				{
 					__log.Error("CAUGHT_EXCEPTION", ex);
-					sender = __log.Result<bool>(false);
+					return __log.Result<bool>(false);
 				}
-				flag = sender;
-				return flag;
 			}
 			catch (System.Exception ex__)
 			{
@@ -1359,10 +1326,8 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.GetLastFactor", new { ScaleNumber, ScaleIp, ScalePort, ElvinixName, _TcpPort });
 			try
 			{
-				bool flag;
 				status = "readfactor";
 				string Data = "@S" + ScaleNumber + ",I206,A0,D0,$";
-				bool result;
 				if (this.SendData(Data, ScaleIp, ScalePort))
 				{
 					this.DeliveredFactor(ScaleNumber, MemoryNumberReciveFactor, ScaleIp, ScalePort);
@@ -1370,13 +1335,10 @@ end catch";
 				else
 				{
 					status = "";
-					result = __log.Result<bool>(false);
-					flag = result;
-					return flag;
+					return __log.Result<bool>(false);
 				}
 				status = "";
-				flag = __log.Result<bool>(true);
-				return flag;
+				return __log.Result<bool>(true);
 			}
 			catch (System.Exception ex__)
 			{
@@ -1390,7 +1352,6 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.SendData", new { Data, ScaleIp, ScalePort, ElvinixName, _TcpPort });
 			try
 			{
-				bool flag;
 				Delivered = false;
 
 				try
@@ -1412,9 +1373,7 @@ end catch";
 						if (WaitTime == 60)
 						{
 							__log.Warning("LEGACY_RESPONSE_TIMEOUT", new { ScaleIp, ScalePort, Data, WaitTime });
-							bool sender = __log.Result<bool>(false);
-							flag = sender;
-							return flag;
+							return __log.Result<bool>(false);
 						}
 					}
 					Delivered = false;
@@ -1452,7 +1411,6 @@ end catch";
 			using var __log = CalmeniaLogger.Begin("Calmenia.OpenPort", new { ScaleIp, ScalePort, ElvinixName, _TcpPort });
 			try
 			{
-				bool flag;
 				if (ComPorts.Where(cp => cp.Ip.Equals(ScaleIp)).Count() == 0)
 				{
 					ComPorts.Add(new ScalePort()
@@ -1471,16 +1429,13 @@ end catch";
 						ComPorts.FirstOrDefault(cp => cp.Ip.Equals(ScaleIp)).Port.Encoding = Encoding.GetEncoding(1256);
 						ComPorts.FirstOrDefault(cp => cp.Ip.Equals(ScaleIp)).Port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
 					}
-					flag = __log.Result<bool>(true);
-					return flag;
+					return __log.Result<bool>(true);
 				}
 				catch (Exception ex)
 				{
 					__log.Error("CAUGHT_EXCEPTION", ex);
-					bool sender = __log.Result<bool>(false);
-					flag = sender;
+					return __log.Result<bool>(false);
 				}
-				return flag;
 			}
 			catch (System.Exception ex__)
 			{
