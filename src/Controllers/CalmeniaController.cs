@@ -84,7 +84,7 @@ namespace ServiceAPI.Elvinix.Controllers
             {
 
             // Only the constructor's side effects matter here; the instance is not kept.
-            var _ks = new CalmeniaService();
+            new CalmeniaService();
             return __log.Result(Ok());
             }
             catch (Exception ex)
@@ -140,7 +140,6 @@ namespace ServiceAPI.Elvinix.Controllers
             // Registers code-page encodings so Encoding.GetEncoding can return them before the
             // scale is contacted.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var kr = getCalmeniaRepository(Terminalkarin);
 
             // j lives outside the lambda so its final count is visible after the wait.
@@ -177,7 +176,6 @@ namespace ServiceAPI.Elvinix.Controllers
             try
             {
 
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var kr = getCalmeniaRepository(getProductFromTarazokarin);
             int j = 1;
@@ -224,7 +222,6 @@ namespace ServiceAPI.Elvinix.Controllers
             {
 
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var kr = getCalmeniaRepository(sendProductToTarazokarin);
             int j = 1;
             await Task.Run(() =>
@@ -255,7 +252,6 @@ namespace ServiceAPI.Elvinix.Controllers
             try
             {
 
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var kr = getCalmeniaRepository(sendProductToTarazokarin);
             int j = 1;

@@ -8,7 +8,8 @@ using Microsoft.Extensions.Primitives;
 namespace ServiceAPI.Elvinix.Helpers
 {
     /// <summary>
-    /// Conserva request/response raw, incluyendo bodies inválidos o no objetivo en Base64.
+    /// Logs each api/Calmenia request and response raw, with every body also in Base64, so that
+    /// bodies that are not valid text are kept too.
     /// </summary>
     public sealed class CalmeniaHttpLoggingMiddleware
     {

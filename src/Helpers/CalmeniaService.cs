@@ -152,12 +152,12 @@ namespace ServiceAPI.Elvinix.Helpers
                     {
                         // An IP already present is skipped, so calling again does not open a
                         // second connection. Duplicate IPs in one result keep only the first row.
-                        if (!Karins.Any(a => a.Item2 == terminal.TerminalIP))
+                        if (!Karins.Any(a => a.ScaleIp == terminal.TerminalIP))
                         {
                             Karins.Add((new Calmenia(terminal.ElvinixName, ConnectionType.Wireless, terminal.TerminalPort), terminal.TerminalIP));
                             // Finds the entry just added, because no earlier entry can share this
                             // IP.
-                            var calmenia = Karins.First(f => f.Item2 == terminal.TerminalIP).Item1;
+                            var calmenia = Karins.First(f => f.ScaleIp == terminal.TerminalIP).Calmenia;
                             // The entry is added before Start, so if Start throws, this IP stays
                             // listed and a later call will not retry it.
                             calmenia.Start();
